@@ -390,9 +390,9 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cloudinary.ImageProvider
                 PublicIds = publicIdList
             });
 
-            // Reads the asset back through Get so that the returned asset includes a thumbnail
-            // URL.
-            return Get(publicIdList.First()); /* Image thumbnail not available in upload result. */
+            // Reads the asset back through Get, past the cache so that the new metadata shows,
+            // so that the returned asset includes a thumbnail URL.
+            return Get(publicIdList.First(), true); /* Image thumbnail not available in upload result. */
         }
 
         /// <summary>
