@@ -109,6 +109,7 @@ namespace Tests
             Assert.Equal(2, firstPage.Count);
             Assert.Single(secondPage);
             Assert.Empty(firstPage.Select(a => a.Id).Intersect(secondPage.Select(a => a.Id)));
+            Assert.Empty(provider.Search(null, new[] { products }, 3));
 
             var found = Assert.Single(provider.Search("RED footwear", new[] { products }));
             Assert.Equal(shoe.Id, found.Id);

@@ -167,7 +167,7 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cloudinary.ImageProvider
         {
             var resource = this._cloudinary.GetResource(id);
             var bytes = AsyncUtil.RunSync(() => this._client.GetByteArrayAsync(resource.SecureUrl));
-            return new ImageProviderAssetData { Bytes = bytes, MimeType = "image/jpg" };
+            return new ImageProviderAssetData { Bytes = bytes, MimeType = System.Web.MimeMapping.GetMimeMapping(resource.SecureUrl) };
         }
 
         public IImageProviderAsset Get(string id)
@@ -323,7 +323,7 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cloudinary.ImageProvider
             if (searchResultPage > 1)
             {
                 // For page 3 with size 20, the first 40 results are skipped and at most the next
-                // 20 are kept.
+                // 20 are kept; a page past the last result is empty.
                 int itemsToSkip = ((int)searchResultPage - 1) * pageSize;
                 if (itemsToSkip <= resources.Count)
                 {
@@ -332,6 +332,10 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cloudinary.ImageProvider
                     {
                         resources = resources.Take(pageSize).ToList();
                     }
+                }
+                else
+                {
+                    resources.Clear();
                 }
             }
 
