@@ -209,7 +209,7 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cloudinary.ImageProvider
             string filename = Path.GetFileName(resource.PublicId);
             if (!string.IsNullOrWhiteSpace(resource.Format))
             {
-                filename = filename += "." + resource.Format;
+                filename += "." + resource.Format;
             }
 
             // Caption and alt are read from the custom section of the resource context; either is
