@@ -39,7 +39,7 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cloudinary
         internal static Tuple<int, int> GetValidMaxDimensions(int originalWidth, int originalHeight, int maxDimensions)
         {
             var pixels = originalWidth * originalHeight;
-            double aspectRatio = (double)originalWidth / (double)originalHeight;
+            double aspectRatio = (double)originalWidth / originalHeight;
 
             if (pixels > maxDimensions)
             {
@@ -133,8 +133,6 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cloudinary
                     break;
             }
 
-            var cropGravity = "c_crop";
-
             // A zero crop width or height is taken to reach the image's right or bottom edge. The
             // value is written back into renderSettings.Cropping before it is read.
             if (renderSettings.Cropped)
@@ -166,8 +164,7 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cloudinary
                 {
                     // Without an offset the service picks the focus (g_auto) and fills the crop
                     // box. c_crop is used instead when the crop area is above maxPixels.
-                    cropGravity = renderSettings.Cropping.Width * renderSettings.Cropping.Height > maxPixels ? "c_crop" : "c_fill";
-                    urlTransformations.Add(cropGravity);
+                    urlTransformations.Add(renderSettings.Cropping.Width * renderSettings.Cropping.Height > maxPixels ? "c_crop" : "c_fill");
                     urlTransformations.Add("g_auto");
                 }
             }
